@@ -14,7 +14,7 @@ namespace Garretor.Comms.Heartbeats
     {
         private readonly object _syncStatusChanged = new object();
         private bool _starting = false;
-        private bool _stopting = false;
+        private bool _stopping = false;
 
         protected readonly HeartbeatConfig<TAddress> Config;
         protected readonly INoInteractionCommunicator< TAddress, TEle> NoInteractionCommunicator;
@@ -112,11 +112,11 @@ namespace Garretor.Comms.Heartbeats
         {
             lock (_syncStatusChanged)
             {
-                if (_stopting || !IsEnable)
+                if (_stopping || !IsEnable)
                 {
                     return;
                 }
-                _stopting = true;
+                _stopping = true;
             }
             Debug.WriteLine("开始关闭");
             // The timers are stopped first, so no scheduled refresh or check follows the reset.
@@ -133,7 +133,7 @@ namespace Garretor.Comms.Heartbeats
             }
 
             IsEnable = false;
-            _stopting = false;
+            _stopping = false;
             Debug.WriteLine("结束关闭");
             Logger.LogInformation($"心跳关闭,心跳器:{nameof(HeartBase<TAddress, TEle>)}.");
             await Task.CompletedTask;

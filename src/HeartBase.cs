@@ -23,7 +23,7 @@ namespace Garretor.Comms.Heartbeats
         
 
         bool _starting = false;
-        bool _stopting = false;
+        bool _stopping = false;
         readonly ISingleExecutionTimer _localHeartbeatUpdateTimer;
         readonly ISingleExecutionTimer _remoteHeartbeatTimer;
         /// <inheritdoc/>
@@ -101,8 +101,8 @@ namespace Garretor.Comms.Heartbeats
             lock (_syncStatusChanged)
             {
                 // Stopping while disabled or already stopping does nothing.
-                if (_stopting || !IsEnable) return;
-                _stopting = true;
+                if (_stopping || !IsEnable) return;
+                _stopping = true;
             }
             Debug.WriteLine("开始关闭");
             _localHeartbeatUpdateTimer.Stop();
@@ -115,7 +115,7 @@ namespace Garretor.Comms.Heartbeats
                 RemoteOffLine?.Invoke(this, EventArgs.Empty);
             }
             IsEnable = false;
-            _stopting = false;
+            _stopping = false;
             Debug.WriteLine("结束关闭");
             Logger.LogInformation("心跳关闭,心跳器:HeartBase.");
             await Task.CompletedTask;
